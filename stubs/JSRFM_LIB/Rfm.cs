@@ -68,16 +68,7 @@ namespace JSRFM_LIB
         /// </summary>
         public RFM_STATUS_RETURN RFMGetConfig(ref RFMCONFIG config)
         {
-            RFMCONFIG read = new RFMCONFIG();
-            RFM_STATUS_RETURN status = Do(b =>
-            {
-                read = new RFMCONFIG { DeviceName = b.Name, NodeID = b.NodeID, BoardID = BoardType, Size = MemorySize, First = FirstOffset };
-            });
-            if (status == RFM_STATUS_RETURN.STATUS_OK)
-            {
-                config = read;
-            }
-            return status;
+            return Get(b => new RFMCONFIG { DeviceName = b.Name, NodeID = b.NodeID, BoardID = BoardType, Size = MemorySize, First = FirstOffset }, ref config);
         }
 
         /// <summary>Device name of the open board.</summary>
