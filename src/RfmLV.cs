@@ -75,7 +75,7 @@ namespace RFM_LabVIEW
         /// CheckRingCont leave it untouched, so LastErrorMsg then still describes the call before
         /// them.
         /// </summary>
-        public rfm2gdllstddotnetwrapperglue.RFM_STATUS_RETURN LastStatusReturn = 0;
+        public rfm2gdllstddotnetwrapperglue.RFM_STATUS_RETURN LastStatusReturn = rfm2gdllstddotnetwrapperglue.RFM_STATUS_RETURN.STATUS_OK;
 
         #region Private Convenience Functions
 
